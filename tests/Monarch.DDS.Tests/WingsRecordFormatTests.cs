@@ -177,5 +177,19 @@ namespace Monarch.DDS.Tests
             Assert.Equal(expected, templates["REC1"]);
             Assert.Equal(new string('x', 100), templates["SFL1"]);
         }
+
+        [Fact]
+        public void ReturnsSameDataSurvivesWriteAndLoad()
+        {
+            DataSet written = new DataSet();
+            written.Tables.Add("REC1").ExtendedProperties["returndata"] = true;
+            XDocument wrfDoc = WingsRecordFormat.GetWrfDoc("Page.aspx", written, null, DateTime.UtcNow, 0, false);
+
+            DataSet loaded = new DataSet();
+            Dictionary<string, string> templates;
+            WingsRecordFormat.LoadDataSet(loaded, wrfDoc.Descendants("FormatProps").Single().ToString(), out templates);
+
+            Assert.Equal(true, loaded.Tables["REC1"].ExtendedProperties["returndata"]);
+        }
     }
 }

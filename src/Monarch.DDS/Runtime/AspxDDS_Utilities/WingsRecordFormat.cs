@@ -522,7 +522,7 @@ namespace CYRIVO.Runtime
                 formatTable.ExtendedProperties.Add("responseinds", respIndicators);
                 responseIndTemplates.Add(formatName, MakeResponseIndTemplate(respIndicators) );
                 
-                if (getExpression(formatNode, "ReturnData", "FALSE").ToUpperInvariant() == "TRUE")
+                if (getExpression(formatNode, "ReturnsSameData", "FALSE").ToUpperInvariant() == "TRUE")
                 {
                     formatTable.ExtendedProperties.Add("returndata", true);
                 }
