@@ -150,12 +150,13 @@ namespace Monarch.DDS.Tests
   <Format FormatName=""CTL1"" FormatLevel=""0000000000000"" SubfileName=""SFL1"" ProgramQueue=""PGMQ"" ClearRecords=""*IN40"">
     <Field FieldName=""PGMQ"" Type=""1"" Len=""10"" Dir=""4"" ByteLen=""10"" InOff=""0"" OutOff=""0"" FmtOff=""0"" />
   </Format>
+  <Format FormatName=""CTL2"" FormatLevel=""0000000000000"" SubfileName=""SFL2"" ProgramQueue=""*PGMQ"" />
 </FormatProps>";
             DataSet ds = new DataSet();
             Dictionary<string, string> templates;
             WingsRecordFormat.LoadDataSet(ds, formatProps, out templates, true);
 
-            Assert.Equal(new[] { "REC1", "SFL1", "CTL1" }, ds.Tables.Cast<DataTable>().Select(t => t.TableName));
+            Assert.Equal(new[] { "REC1", "SFL1", "CTL1", "CTL2" }, ds.Tables.Cast<DataTable>().Select(t => t.TableName));
             DataTable rec = ds.Tables["REC1"];
             Assert.Equal(new[] { "NAME", "AMT", "DUE", "*Direction", "*Indicators", "*ResponseIndicators" },
                 rec.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
@@ -171,6 +172,7 @@ namespace Monarch.DDS.Tests
             Assert.Equal("*IN40", ds.Tables["CTL1"].ExtendedProperties["sflclr"]);
             Assert.Equal("PGMQ", ds.Tables["CTL1"].ExtendedProperties["sflpgmq"]);
             Assert.Equal("", ds.Tables["CTL1"].Columns["PGMQ"].DefaultValue);
+            Assert.Equal("*PGMQ", ds.Tables["CTL2"].ExtendedProperties["sflpgmq"]);
 
             string expected = new string('x', 100);
             expected = expected.Substring(0, 3) + "0" + expected.Substring(4, 8) + "0" + expected.Substring(13);

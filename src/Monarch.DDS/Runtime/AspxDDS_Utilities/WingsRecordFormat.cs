@@ -533,7 +533,7 @@ namespace CYRIVO.Runtime
                     return;
                 }
 
-                if (programQueue != null)
+                if (programQueue != null && !programQueue.StartsWith("*"))
                 {
                    formatTable.Columns[programQueue].DefaultValue = "";
                 }
