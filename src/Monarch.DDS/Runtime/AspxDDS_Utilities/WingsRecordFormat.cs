@@ -447,16 +447,16 @@ namespace CYRIVO.Runtime
         {
             Dictionary<string, object> subfiles = new Dictionary<string, object>(2);
 
-            XmlDocument xmlDoc1 = new XmlDocument();
-            xmlDoc1.LoadXml(formatProps);
-            if (xmlDoc1 == null)
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.LoadXml(formatProps);
+            if (xmlDoc == null)
             {
                 if (throwOnError) throw new Exception("Could not Load XML document from Record Format Defintions");
                 responseIndTemplates = null;
                 return;
             }
 
-            XmlNodeList recordNodes = xmlDoc1.GetElementsByTagName("Format");
+            XmlNodeList recordNodes = xmlDoc.GetElementsByTagName("Format");
             int cFormats = recordNodes.Count;
             responseIndTemplates = new Dictionary<string, string>(cFormats);
             ds.ExtendedProperties.Add("cFormats", cFormats.ToString());
@@ -594,10 +594,10 @@ namespace CYRIVO.Runtime
         {
             foreach (XmlNode xmlNode in childNodes)
             {
-                string defaultValue = getAttr(xmlNode, "FieldName", ">>ERROR");
+                string fieldName = getAttr(xmlNode, "FieldName", ">>ERROR");
                 string alias = getAttr(xmlNode, "alias", "");
                 if (alias == "")
-                    alias = defaultValue;
+                    alias = fieldName;
 
                 // Dir = direction
                 FieldUsages fieldDir = (FieldUsages)getAttrInt(xmlNode, "Dir", (int)(FieldUsages.InputOnly|FieldUsages.OutputOnly));
