@@ -170,7 +170,7 @@ namespace CYRIVO.Runtime
             var result = new XElement("Field",
                new XAttribute("FieldName", col.ColumnName.ToUpper()),
                getTypeAttributes(col, out byteLen, out fmtByteLen),
-               new XAttribute("Dir", (int)fldDir & 6),
+               new XAttribute("Dir", (int)(fldDir & (FieldUsages.InputOnly | FieldUsages.OutputOnly))),
                new XAttribute("ByteLen", byteLen),
                new XAttribute("InOff", inOffset),
                new XAttribute("OutOff", outOffset),
@@ -609,7 +609,7 @@ namespace CYRIVO.Runtime
                 switch (type)
                 {
                     case QrnDatatype.QrnDatatype_Alpha:
-                        column = addCharField(dt, alias, getAttr(xmlNode, "Len", "10"), (DbcsType)getAttrInt(xmlNode, "DbcsType",0),
+                        column = addCharField(dt, alias, getAttr(xmlNode, "Len", "10"), (DbcsType)getAttrInt(xmlNode, "DbcsType", (int)DbcsType.None),
                                               getAttrInt(xmlNode, "DbcsByteLen", 0), fieldDir, isSubfile);
                         break;
 
@@ -619,11 +619,11 @@ namespace CYRIVO.Runtime
                         // Zoned, packed, whatever
                         break;
                     case QrnDatatype.QrnDatatype_Date: // DateTime
-                        int fmt = getAttrInt(xmlNode, "Format", 1);
+                        int fmt = getAttrInt(xmlNode, "Format", (int)QrnDtzFormat.QrnDtzFormat_ISO);
                         column = addDateTimeField(dt, alias, "Date", (QrnDtzFormat)fmt, fieldDir, isSubfile);
                         break;
                     case QrnDatatype.QrnDatatype_Time: // DateTime
-                        fmt = getAttrInt(xmlNode, "Format", 1);
+                        fmt = getAttrInt(xmlNode, "Format", (int)QrnDtzFormat.QrnDtzFormat_ISO);
                         column = addDateTimeField(dt, alias, "Time", (QrnDtzFormat)fmt, fieldDir, isSubfile);
                         break;
                     case QrnDatatype.QrnDatatype_Timestamp: // DateTime
