@@ -436,11 +436,9 @@ namespace CYRIVO.Runtime
                 layoutXmlText.Append(sw.ToString());
             }
             // compute sha and store it as a Base64 string
-            string sha;
             SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
             byte[] bytes = System.Text.Encoding.Unicode.GetBytes(layoutXmlText.ToString());
-            sha = Convert.ToBase64String(sha1.ComputeHash(bytes));
-            return sha;
+            return Convert.ToBase64String(sha1.ComputeHash(bytes));
         }
 
         public static void LoadDataSet(DataSet ds, string formatProps, out Dictionary<string, string> responseIndTemplates, bool throwOnError = false)
